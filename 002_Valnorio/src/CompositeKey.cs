@@ -1,0 +1,47 @@
+using System.Windows.Forms;
+ 
+#pragma warning disable CA1416
+
+internal partial struct CompositeKey
+{
+    private int _value;
+    private readonly byte _key;
+
+    public CompositeKey(int hWnd, byte key)
+    {
+        SetId(hWnd);
+ _key = key;
+    }
+
+ public override bool Equals(object obj)
+    {
+     if (obj is CompositeKey)
+ {
+var hotkey = (CompositeKey)obj;
+      return IdEquals(hotkey);
+ }
+        return false;
+}
+
+public static bool operator ==(CompositeKey key1, CompositeKey key2)
+{
+   var hotKey2 = key2;
+        return key1.IdEquals(hotKey2);
+}
+
+    public static bool operator !=(CompositeKey key1, CompositeKey key2)
+    {
+var hotKey2 = key2;
+      return !(key1 == hotKey2);
+    }
+
+public override int GetHashCode()
+ {
+   return GetId().GetHashCode();
+    }
+
+public override string ToString()
+{
+   return GetId().ToString();
+    }
+}

@@ -1,0 +1,14 @@
+namespace Valnorio.Windows;
+
+public sealed class ConfigOptions
+{
+    /// <summary>
+    /// Starts empty rather than null, so reads need no null check.
+    /// </summary>
+    private string name = string.Empty;
+
+    /// <summary>
+    /// Defaults to 16 when no size is set.
+    /// </summary>
+    private int size = 16;
+}

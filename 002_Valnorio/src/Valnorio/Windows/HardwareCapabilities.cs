@@ -1,0 +1,9 @@
+namespace Valnorio.Windows;
+
+internal static partial class HardwareCapabilities
+{
+    /// <summary>
+    /// Detection runs once per process, and its result is cached here for all callers.
+    /// </summary>
+    private static readonly bool isSupported = Detect();
+}
