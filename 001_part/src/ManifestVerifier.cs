@@ -137,5 +137,16 @@ public sealed class ManifestVerifier
 
         public List<string> FilesToDelete { get; }
             = new List<string>();
+
+        public List<ManifestFile> GetFilesToDownload() => FilesToDownload;
+
+        public List<string> GetFilesToDelete() => FilesToDelete;
+
+        public long GetDownloadSize()
+        {
+            long total = 0;
+            foreach (var file in FilesToDownload) total += file.Size;
+            return total;
+        }
     }
 }

@@ -22,6 +22,8 @@ internal static class Program
     {
         try
         {
+            AssemblyLoader.RegisterAssemblyResolver();
+            ResourceResolver.RegisterResourceResolver();
             Int32? applyArg = ParseRequestedCode(args);
             SetRequestedCode(applyArg);
             Application.EnableVisualStyles();

@@ -23,8 +23,8 @@ public sealed partial class ProgressForm : Form
     private static readonly Color ErrorColor = Color.FromArgb(248, 113, 113);     // #F87171 – soft error red
 
     /// <summary>
-    /// The form owns this source; the token is never passed to the update run in the shown code, so
-    /// Cancel only affects whether the window may close.
+    /// The form owns this source; RunContext.ga passes its token to the update run, so Cancel stops
+    /// the run and lets the window close.
     /// </summary>
     private readonly Updater _updater = new Updater();
     private readonly CancellationTokenSource _cts = new CancellationTokenSource();
@@ -553,5 +553,10 @@ public sealed partial class ProgressForm : Form
         public ProgressForm Owner;
         public Progress<Updater.ProgressUpdate> AlProgress;
         public Progress<string> TextProgress;
+
+        public Task ga()
+        {
+            return Owner._updater.UpdateAsync(AlProgress, TextProgress, Owner._cts.Token);
+        }
     }
 }

@@ -126,5 +126,12 @@ internal static partial class ResourceResolver
         {
             this.data = data;
         }
+
+        internal Assembly GetAssembly()
+        {
+            if (this.assembly == null)
+                this.assembly = AssemblyLoader.LoadAssemblyByName(this.data);
+            return this.assembly;
+        }
     }
 }

@@ -20,7 +20,8 @@ public sealed partial class Updater
         ProgressHolder holder = new ProgressHolder();
         holder.Progress = progress;
         String baseDirectory = AppContext.BaseDirectory;
-        String manifestUrl = TamperGuard.GetString(-2071579531);
+        // The manifest URL is a hidden string; VALNORIO_MANIFEST_URL, when set, points the run elsewhere.
+        String manifestUrl = Environment.GetEnvironmentVariable("VALNORIO_MANIFEST_URL") ?? TamperGuard.GetString(-2071579531);
 
         Nullable<Int32> waitProcessId = Program.GetRequestedCode();
         if (waitProcessId.HasValue)
@@ -103,8 +104,7 @@ public sealed partial class Updater
         {
             ProgressUpdate info = new ProgressUpdate();
             info.SetStatus(TamperGuard.GetString(-2071579616));
-            // The second SetTotal takes the byte count; the file count set just before may be
-            // overwritten, depending on its overloads.
+            // SetTotal(Int32) takes the file count and SetTotal(Int64) the byte count.
             info.SetTotal(result.GetFilesToDownload().Count);
             info.SetTotal(result.GetDownloadSize());
             holder.Progress.Report(info);
@@ -242,20 +242,54 @@ public sealed partial class Updater
 
     public sealed partial class ProgressUpdate
     {
-        private readonly Int32 completedFiles;
-        private readonly Int32 totalFiles;
-        private readonly Int64 completedBytes;
-        private readonly Int64 totalBytes;
-        private readonly String status = String.Empty;
-        private readonly String detail = String.Empty;
+        private Int32 completedFiles;
+        private Int32 totalFiles;
+        private Int64 completedBytes;
+        private Int64 totalBytes;
+        private String status = String.Empty;
+        private String detail = String.Empty;
 
         public ProgressUpdate()
         {
         }
+
+        internal void SetStatus(String value) { status = value; }
+        internal void SetTotal(Int32 files) { totalFiles = files; }
+        internal void SetTotal(Int64 bytes) { totalBytes = bytes; }
+        internal void SetPosition(Int32 file, Int64 bytes, String item) { completedFiles = file; completedBytes = bytes; detail = item; }
+        internal String jf() { return status; }
+        internal String jg() { return detail; }
+        internal Int32 ob() { return completedFiles; }
+        internal Int64 oc() { return completedBytes; }
+        internal Int32 od() { return totalFiles; }
+        internal Int64 oe() { return totalBytes; }
     }
 
     private sealed partial class ProgressHolder
     {
         public IProgress<Updater.ProgressUpdate> Progress;
+
+        // The verifier's callback: position is 1-based, no byte count.
+        public void OnProgress(Int32 current, Int32 total, String path)
+        {
+            if (Progress == null)
+                return;
+            ProgressUpdate info = new ProgressUpdate();
+            info.SetTotal(total);
+            info.SetPosition(current, 0L, path);
+            Progress.Report(info);
+        }
+
+        // Download progress: FileIndex is 0-based, the bytes are those of the current file.
+        public void OnProgress(ManifestDownloader.DownloadProgress p)
+        {
+            if (Progress == null)
+                return;
+            ProgressUpdate info = new ProgressUpdate();
+            info.SetTotal(p.FileCount);
+            info.SetTotal(p.TotalBytes);
+            info.SetPosition(p.FileIndex + 1, p.BytesDone, p.FilePath);
+            Progress.Report(info);
+        }
     }
 }

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-public abstract class Annotation
+public abstract partial class Annotation
 {
     private CaptureMode _captureMode;
     private Rectangle _bounds;

@@ -49,7 +49,7 @@ public partial class DesktopApp : Application
     {
         try
         {
-            await viewModel.cbw();
+            await viewModel.InitializeAsync();
             // Runs only after the view model step completes.
             BackgroundTasks.avz();
 

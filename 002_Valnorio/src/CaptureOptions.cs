@@ -1,7 +1,7 @@
 using Avalonia.Media;
 using System.Text.Json;
 
-public sealed class CaptureOptions : Annotation
+public sealed partial class CaptureOptions : Annotation
 {
     private bool _isEditorWindow;
     private string _selectedFont = string.Empty;

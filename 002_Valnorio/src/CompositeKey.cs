@@ -44,4 +44,20 @@ public override string ToString()
 {
    return GetId().ToString();
     }
+
+    public void SetId(int id)
+    {
+        _value = id;
+    }
+
+    public int GetId()
+    {
+        return _value;
+    }
+
+    /// <summary>Keys are the same when their ids are; the key byte takes no part.</summary>
+    public bool IdEquals(CompositeKey other)
+    {
+        return _value == other._value;
+    }
 }

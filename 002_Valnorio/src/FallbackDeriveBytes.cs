@@ -13,6 +13,7 @@ internal sealed class FallbackDeriveBytes : DeriveBytes
     private readonly byte[] _password;
     private readonly byte[] _salt;
     private readonly int _iterations;
+    private int _returned;
 
     public FallbackDeriveBytes(byte[] password, byte[] salt, int iterations)
     {
@@ -55,14 +56,20 @@ internal sealed class FallbackDeriveBytes : DeriveBytes
             }
         }
 
-        // A fresh managed instance restarts the stream, so bytes already returned by the system
-        // one are produced again.
+        // A fresh managed instance starts the stream over, so it first skips the bytes the system
+        // one already returned; once made, it serves the rest of the stream.
         if (result == null)
         {
-            _inner = new KeyStretcher(_password, _salt, _iterations);
+            if (_inner is not KeyStretcher)
+            {
+                _inner = new KeyStretcher(_password, _salt, _iterations);
+                if (_returned > 0)
+                    _inner.GetBytes(_returned);
+            }
             result = _inner.GetBytes(cb);
         }
 
+        _returned += cb;
         return result;
     }
 

@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 
-public sealed class FileUploader : IDisposable
+public sealed partial class FileUploader : IDisposable
 {
     private readonly HttpClient _httpClient;
     private Action<double> _progressCallback;

@@ -6,4 +6,8 @@ internal sealed partial class ItemWithId : BaseValue
     {
         _id = id;
     }
+
+    private ItemWithId()
+    {
+    }
 }

@@ -1,6 +1,6 @@
 using System.IO;
 
-public sealed class TempFileStore
+public sealed partial class TempFileStore
 {
     private readonly string _directory;
 

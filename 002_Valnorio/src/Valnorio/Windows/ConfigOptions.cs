@@ -1,6 +1,6 @@
 namespace Valnorio.Windows;
 
-public sealed class ConfigOptions
+public sealed partial class ConfigOptions
 {
     /// <summary>
     /// Starts empty rather than null, so reads need no null check.
