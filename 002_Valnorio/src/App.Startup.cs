@@ -25,6 +25,11 @@ public partial class DesktopApp
         }.Show()));
     }
 
+    /// <summary>The main view model with the services it runs on.</summary>
+    internal static ScreenshotViewModel CreateMainViewModel() =>
+        new(new TempFileStore(), new RecordingSession(), new ProcessRunner(), new FileUploader(), new ClipboardService(),
+            new NotificationService(), new HotKeyManager(), new TesseractOcrService(), new TrayIconHost());
+
     /// <summary>
     /// Signs in (with the saved key, else through the form), then builds the services and the
     /// main window and completes start-up. Closing the sign-in form ends the app.
@@ -47,9 +52,7 @@ public partial class DesktopApp
             await login.TryAutoLoginAsync();
             var key = await signedIn.Task;
 
-            var viewModel = new ScreenshotViewModel(new TempFileStore(), new RecordingSession(), new ProcessRunner(),
-                new FileUploader(), new ClipboardService(), new NotificationService(), new HotKeyManager(),
-                new TesseractOcrService(), new TrayIconHost());
+            var viewModel = CreateMainViewModel();
             var mainWindow = new MainWindow { DataContext = viewModel };
             mainWindow.Closed += (_, _) => desktop.Shutdown();
             desktop.MainWindow = mainWindow;

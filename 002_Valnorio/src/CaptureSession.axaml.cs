@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 
+/// <summary>The upload-progress window, bound to a DownloadViewModel.</summary>
 public sealed partial class CaptureSession : Window
 {
     public CaptureSession() => InitializeComponent();

@@ -1,16 +1,94 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Threading.Tasks;
+using ScreenRecorderLib;
 
 public sealed partial class RecordingSession
 {
     public bool IsRecording() => _isRecording;
-    public void StopRecording() => throw new NotImplementedException();
-    public Task<bool> StartAsync(Rectangle region, AppSettings settings) => throw new NotImplementedException();
+
+    /// <summary>
+    /// Records <paramref name="region"/> to a new MP4 in the temp folder with the settings' frame
+    /// rate, bitrate and audio sources. True once the recorder reports it is recording.
+    /// </summary>
+    public async Task<bool> StartAsync(Rectangle region, AppSettings settings)
+    {
+        if (IsRecording())
+            return false;
+
+        _isMicEnabled = settings.RecordMicrophone;
+        _isSystemAudioEnabled = settings.RecordDesktopAudio;
+        _onRecordingError ??= message => Console.WriteLine($"[ScreenRecordingService] {message}");
+        _currentRecordingPath = Path.Combine(_tempFolder, $"Recording_{DateTime.Now:yyyyMMdd_HHmmss}.mp4");
+        var options = new RecorderOptions
+        {
+            OutputOptions = new OutputOptions { SourceRect = new ScreenRect(region.X, region.Y, region.Width, region.Height) },
+            AudioOptions = new AudioOptions
+            {
+                IsAudioEnabled = _isMicEnabled || _isSystemAudioEnabled,
+                IsInputDeviceEnabled = _isMicEnabled,
+                IsOutputDeviceEnabled = _isSystemAudioEnabled,
+                AudioInputDevice = settings.MicrophoneDevice
+            },
+            VideoEncoderOptions = new VideoEncoderOptions { Framerate = settings.RecordingFps, Bitrate = settings.RecordingCrfCq * 1000 }
+        };
+
+        var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var completed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _recordingCompletedTcs = completed;
+        _recorder = Recorder.CreateRecorder(options);
+        _recorder.OnStatusChanged += (_, e) =>
+        {
+            if (e.Status == RecorderStatus.Recording)
+                started.TrySetResult(true);
+        };
+        _recorder.OnRecordingComplete += (_, _) => completed.TrySetResult(true);
+        _recorder.OnRecordingFailed += (_, e) =>
+        {
+            _onRecordingError?.Invoke($"Recording failed: {e.Error}");
+            started.TrySetResult(false);
+            completed.TrySetResult(false);
+        };
+        _recorder.Record(_currentRecordingPath);
+
+        var first = await Task.WhenAny(started.Task, Task.Delay(TimeSpan.FromSeconds(10)));
+        if (first != started.Task || !started.Task.Result)
+        {
+            RecoverPendingRecordingInternal();
+            return false;
+        }
+
+        _recordingStartTime = DateTime.Now;
+        SetIsRecording(true);
+        return true;
+    }
+
     public Task<TransferState?> StopAsync() => StopRecordingInternalAsync();
+
+    /// <summary>Synchronous stop (on dispose): waits up to ten seconds for the file to be finished.</summary>
+    public void StopRecording()
+    {
+        _recorder?.Stop();
+        _recordingCompletedTcs?.Task.Wait(TimeSpan.FromSeconds(10));
+        SetIsRecording(false);
+    }
+
     private void SetIsRecording(bool value) => _isRecording = value;
     private void SetIsPaused(bool value) => _isPaused = value;
     private void SetAudioMuted(bool value) => _audioMuted = value;
     private void SetCameraEnabled(bool value) => _isCameraEnabled = value;
-    private void RecoverPendingRecordingInternal() => throw new NotImplementedException();
+
+    /// <summary>
+    /// Releases the recorder (ending an unfinished one) and its completion source; the recording
+    /// path stays for the caller's file checks.
+    /// </summary>
+    private void RecoverPendingRecordingInternal()
+    {
+        _recorder?.Dispose();
+        _recorder = null;
+        _recordingCompletedTcs = null;
+        _isMicEnabled = false;
+        _isSystemAudioEnabled = false;
+    }
 }

@@ -15,8 +15,12 @@ namespace Valnorio.Tests;
 public static class TestApp
 {
     [ModuleInitializer]
-    internal static void IsolateSettings() =>
+    internal static void IsolateSettings()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("valnorio-tests").FullName);
+        // As Program.Main does: the hotkey form must not replace the UI thread's context.
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApplication>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
