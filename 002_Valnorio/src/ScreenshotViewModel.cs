@@ -123,10 +123,10 @@ public sealed partial class ScreenshotViewModel : ContentView
     [RelayCommand]
     private async Task CaptureActiveWindow()
     {
+        bool wasVisible = false;
         try
         {
             StatusText = StringCache.GetString(1641677423);
-            bool wasVisible = false;
             await Dispatcher.UIThread.InvokeAsync(() => { wasVisible = HideMainWindow(); });
             await Task.Delay(150);
 
@@ -153,6 +153,9 @@ public sealed partial class ScreenshotViewModel : ContentView
         }
         catch (Exception ex)
         {
+            // The window comes back even when picking fails.
+            if (wasVisible)
+                RestoreMainWindow();
             _notificationService.ShowError(StringCache.GetString(1641677275), ex.Message);
             StatusText = StringCache.GetString(1641677340);
         }
@@ -223,10 +226,10 @@ public sealed partial class ScreenshotViewModel : ContentView
             return;
         }
 
+        bool wasVisible = false;
         try
         {
             StatusText = StringCache.GetString(1641680186);
-            bool wasVisible = false;
             await Dispatcher.UIThread.InvokeAsync(() => { wasVisible = HideMainWindow(); });
             await Task.Delay(150);
 
@@ -250,6 +253,9 @@ public sealed partial class ScreenshotViewModel : ContentView
         }
         catch (Exception ex)
         {
+            // The window comes back even when picking fails.
+            if (wasVisible)
+                RestoreMainWindow();
             _notificationService.ShowError(StringCache.GetString(1641680195), ex.Message);
             StatusText = StringCache.GetString(1641677340);
         }
@@ -317,6 +323,7 @@ public sealed partial class ScreenshotViewModel : ContentView
                    as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         await dialog.ShowDialog(owner!);
         _hotkeyService.ApplyFromSettings(Settings.Hotkeys);
+        RefreshHotkeyDisplays();
     }
 
     [RelayCommand]
