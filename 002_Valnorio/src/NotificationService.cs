@@ -15,6 +15,7 @@ public interface INotificationService
 public sealed class NotificationService : INotificationService
 {
     private WindowNotificationManager? _manager;
+    private Avalonia.Controls.Window? _host;
 
     public void ShowError(string title, string message) => Show(title, message, NotificationType.Error);
 
@@ -30,9 +31,14 @@ public sealed class NotificationService : INotificationService
             var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
             if (window == null)
                 return;
-            if (_manager == null || !ReferenceEquals(_manager.Parent, window))
+            if (_manager == null || _host != window)
+            {
                 _manager = new WindowNotificationManager(window) { Position = NotificationPosition.BottomRight, MaxItems = 3 };
-            _manager.Show(new Notification(title, message, type));
+                _host = window;
+            }
+            // A new manager takes notifications once its template is applied, after the next layout.
+            var manager = _manager;
+            Dispatcher.UIThread.Post(() => manager.Show(new Notification(title, message, type)), DispatcherPriority.Background);
         });
     }
 }

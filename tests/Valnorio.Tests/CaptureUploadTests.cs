@@ -15,8 +15,14 @@ namespace Valnorio.Tests;
 
 public class CaptureUploadTests
 {
-    // Local screenshot copies go under the home folder; keep them out of the real one.
-    static CaptureUploadTests() => Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("valnorio-home").FullName);
+    private static readonly List<Window> Opened = [];
+
+    static CaptureUploadTests()
+    {
+        // Local screenshot copies go under the home folder; keep them out of the real one.
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("valnorio-home").FullName);
+        Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => Opened.Add(window));
+    }
 
     private static async Task<string> ApiKey(string server)
     {
@@ -38,7 +44,7 @@ public class CaptureUploadTests
     {
         for (int i = 0; i < 1500; i++)
         {
-            var window = ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows.OfType<T>().FirstOrDefault(w => w.IsVisible);
+            var window = Opened.OfType<T>().LastOrDefault(w => w.IsVisible);
             if (window != null)
                 return window;
             await Task.Delay(20);
@@ -104,7 +110,7 @@ public class CaptureUploadTests
         using var served = new System.Drawing.Bitmap(new MemoryStream(await http.GetByteArrayAsync(url)));
         Assert.Equal(System.Drawing.Color.Red.ToArgb(), served.GetPixel(20, 60).ToArgb());
         Assert.Contains("HELLO WORLD", await http.GetStringAsync(url + ".ocr.txt"));
-        Assert.Empty(((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Windows.OfType<CaptureSession>());
+        Assert.DoesNotContain(Opened.OfType<CaptureSession>(), w => w.IsVisible);
         window.Close();
     }
 
