@@ -67,7 +67,7 @@ public sealed class Recorder : IDisposable
     public static Recorder CreateRecorder(RecorderOptions options) => new(options);
 
     /// <summary>The ffmpeg arguments for one recording to <paramref name="path"/>.</summary>
-    public string BuildArguments(string path)
+    private string BuildArguments(string path)
     {
         var rect = _options.OutputOptions.SourceRect ?? new ScreenRect(0, 0, 1920, 1080);
         var audio = _options.AudioOptions;
