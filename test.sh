@@ -3,7 +3,7 @@
 # stand-ins, and runs all tests.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-devel libgdiplus xvfb xauth ffmpeg vlc libvlc-dev tesseract-ocr xclip"
+packages="mono-devel libgdiplus xvfb xauth ffmpeg vlc libvlc-dev tesseract-ocr xclip xcompmgr"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     sudo=$([ "$(id -u)" = 0 ] || echo sudo)
