@@ -10,7 +10,8 @@ public sealed partial class RecordingSession
 
     /// <summary>
     /// Records <paramref name="region"/> to a new MP4 in the temp folder with the settings' frame
-    /// rate, bitrate and audio sources. True once the recorder reports it is recording.
+    /// rate, bitrate and audio sources. True once the recorder reports it is recording. A paid frame
+    /// rate (above the first preset, 30) is kept on the paid tier only, as the settings dialog rules.
     /// </summary>
     public async Task<bool> StartAsync(Rectangle region, AppSettings settings)
     {
@@ -20,6 +21,7 @@ public sealed partial class RecordingSession
         _isMicEnabled = settings.RecordMicrophone;
         _isSystemAudioEnabled = settings.RecordDesktopAudio;
         _onRecordingError ??= message => Console.WriteLine($"[ScreenRecordingService] {message}");
+        var isPremium = (settings.AccountTier ?? "Free").Equals("Premium", StringComparison.OrdinalIgnoreCase);
         _currentRecordingPath = Path.Combine(_tempFolder, $"Recording_{DateTime.Now:yyyyMMdd_HHmmss}.mp4");
         var options = new RecorderOptions
         {
@@ -31,7 +33,7 @@ public sealed partial class RecordingSession
                 IsOutputDeviceEnabled = _isSystemAudioEnabled,
                 AudioInputDevice = settings.MicrophoneDevice
             },
-            VideoEncoderOptions = new VideoEncoderOptions { Framerate = settings.RecordingFps, Bitrate = settings.RecordingCrfCq * 1000 }
+            VideoEncoderOptions = new VideoEncoderOptions { Framerate = isPremium ? settings.RecordingFps : Math.Min(settings.RecordingFps, 30), Bitrate = settings.RecordingCrfCq * 1000 }
         };
 
         var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

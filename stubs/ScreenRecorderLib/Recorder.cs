@@ -1,6 +1,7 @@
 // Stand-in for ScreenRecorderLib (Windows-only, not served): only the members RecordingSession calls.
-// Record hands the work to Debian's ffmpeg (x11grab of the screen area asked for, pulse audio when
-// enabled, MP4 with libx264 yuv420p); status, completion and failure come as the library's events.
+// Record hands the work to Debian's ffmpeg (x11grab of the screen area asked for, the microphone as
+// the ALSA device the settings dialog listed it under, else pulse's default input, desktop audio from
+// pulse's monitor; MP4 with libx264 yuv420p); status, completion and failure come as the library's events.
 using System.Diagnostics;
 
 namespace ScreenRecorderLib;
@@ -78,7 +79,8 @@ public sealed class Recorder : IDisposable
         int audioInputs = 0;
         if (audio.IsAudioEnabled == true && audio.IsInputDeviceEnabled == true)
         {
-            args += $" -f pulse -i \"{audio.AudioInputDevice ?? "default"}\"";
+            var alsa = AlsaDevice(audio.AudioInputDevice);
+            args += alsa != null ? $" -f alsa -i {alsa}" : $" -f pulse -i \"{audio.AudioInputDevice ?? "default"}\"";
             audioInputs++;
         }
         if (audio.IsAudioEnabled == true && audio.IsOutputDeviceEnabled == true)
@@ -92,6 +94,20 @@ public sealed class Recorder : IDisposable
         if (audioInputs > 0)
             args += " -c:a aac";
         return args + $" \"{path}\"";
+    }
+
+    /// <summary>
+    /// ALSA's hw:card,device for a capture device named as the settings dialog lists it from
+    /// /proc/asound/pcm ("00-00: id : name : playback 1 : capture 1"); null when none is listed.
+    /// </summary>
+    private static string? AlsaDevice(string? name)
+    {
+        if (name == null || !File.Exists("/proc/asound/pcm"))
+            return null;
+        var fields = File.ReadAllLines("/proc/asound/pcm").Select(l => l.Split(" : "))
+            .FirstOrDefault(f => f.Length > 1 && f[1].Trim() == name && f.Any(p => p.Trim().StartsWith("capture")));
+        var ids = fields?[0].Split(':')[0].Split('-');
+        return ids == null ? null : $"hw:{int.Parse(ids[0])},{int.Parse(ids[1])}";
     }
 
     public void Record(string path)

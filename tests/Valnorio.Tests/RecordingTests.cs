@@ -137,6 +137,20 @@ public class RecordingTests
     }
 
     [AvaloniaFact]
+    public async Task Record_PaidFrameRateFromSettings_KeptOnPaidTierOnly()
+    {
+        foreach (var (tier, frameRate) in new[] { ("Free", 30), ("premium", 60) })
+        {
+            using var session = new RecordingSession();
+            Assert.True(await session.StartAsync(new System.Drawing.Rectangle(0, 0, 320, 240), new AppSettings { RecordingFps = 60, AccountTier = tier }));
+            await Task.Delay(500);
+            var recording = (await session.StopAsync())!.FilePath;
+            var rate = Run("ffprobe", $"-v error -select_streams v:0 -show_entries stream=r_frame_rate -of csv=p=0 \"{recording}\"").Split('/').Select(double.Parse).ToList();
+            Assert.Equal(frameRate, Math.Round(rate[0] / rate[1]));
+        }
+    }
+
+    [AvaloniaFact]
     public async Task StopRecording_FileMissingOrEmpty_GivesNothing()
     {
         var empty = Path.GetTempFileName();
