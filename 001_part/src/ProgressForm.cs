@@ -380,7 +380,7 @@ public sealed partial class ProgressForm : Form
             _barFill.Width = (int)Math.Round(_barTrack.Width * ratio);
         }
 
-        _counterLabel.Text = FormatCounter(update.jf(), update.ob(), update.od());
+        _counterLabel.Text = FormatCounter(update.jf() ?? string.Empty, update.ob(), update.od());
 
         // Percent and speed need both a known size and an item label, since the label keys the
         // speed average.

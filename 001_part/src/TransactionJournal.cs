@@ -45,6 +45,7 @@ public sealed class TransactionJournal
 
     public void DeleteFile(string rootRelativePath)
     {
+        rootRelativePath = ResolveInRoot(rootRelativePath);
         if (!File.Exists(rootRelativePath)) return;
         string relative = PathUtility.GetRelativePath(_rootDir, rootRelativePath).Replace('\\', '/');
         AppendJournal("DELETE " + relative);

@@ -94,7 +94,7 @@ public sealed partial class LoginViewModel : ContentView
                             // Overwritten only when the server sends a tier; a missing or null
                             // tier keeps the last saved value.
                             _config.AccountTier = meResult.Data.User.account_tier;
-                            SettingsStore.Save(_config);
+                            await SettingsStore.Save(_config);
                         }
                     }
                 }

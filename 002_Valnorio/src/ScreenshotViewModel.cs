@@ -585,6 +585,7 @@ public sealed partial class ScreenshotViewModel : ContentView
         {
             StatusText = StringCache.GetString(1641679628);
             var recording = await _recordingService.StopAsync();
+            IsRecording = false;
             Console.WriteLine(StringCache.GetString(1641679555) + (recording != null ? recording.FilePath : StringCache.GetString(1641679528)));
             HideRecordingOverlay();
             if (recording != null)
@@ -609,7 +610,7 @@ public sealed partial class ScreenshotViewModel : ContentView
         }
         finally
         {
-            IsRecording = false;
+            IsRecording = _recordingService.IsRecording();
             Console.WriteLine(StringCache.GetString(1641679338));
         }
     }

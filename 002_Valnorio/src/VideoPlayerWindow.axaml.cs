@@ -103,7 +103,7 @@ public sealed partial class VideoPlayerWindow : Window
         {
             // Writes beside the source video, or to the temp folder when the path has no directory
             // part. The suffix is appended to the name without its extension.
-            string directory = Path.GetDirectoryName(_videoPath) ?? Path.GetTempPath();
+            string directory = Path.GetDirectoryName(_videoPath) is { Length: > 0 } videoDirectory ? videoDirectory : Path.GetTempPath();
             string fileName = Path.GetFileNameWithoutExtension(_videoPath);
             string outputPath = Path.Combine(directory, fileName + StringCache.GetString(1641705115));
             // The support check runs before the arguments are built, because the argument set

@@ -33,7 +33,8 @@ public class FallbackDeriveBytesTests
         Assert.Equal(expected[..20], derive.GetBytes(20));
         derive.GetBytes(0); // Rfc2898DeriveBytes rejects 0: the system routine fails, the managed one takes over
         Assert.Equal(expected[20..], derive.GetBytes(25));
-        Assert.Equal(expected, new FallbackDeriveBytes(password, salt, 1000).GetBytes(45));
+        var later = new FallbackDeriveBytes(password, salt, 1000); // the failure is remembered: a later instance goes on its stream too
+        Assert.Equal(expected, later.GetBytes(20).Concat(later.GetBytes(25)));
     }
 }
 
