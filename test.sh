@@ -10,8 +10,8 @@ if [ -n "$missing" ]; then
     $sudo apt-get update -q
     DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -q $missing
 fi
-dotnet build 001_part
+dotnet build Valnorio.Patcher
 dotnet build stubs/ValnorioServer
-dotnet build 002_Valnorio
+dotnet build Valnorio
 dotnet test tests/Valnorio.Patcher.Tests
 xvfb-run -a dotnet test tests/Valnorio.Tests
