@@ -9,7 +9,7 @@ internal static partial class AssemblyLoader
     {
         internal String BuildKey(Boolean withVersion)
         {
-            String key = this.OtherPart;
+            String key = this.SimpleName;
             if (withVersion && this.HasVersion)
                 key += "," + this.RequiredVersion;
             if (this.Culture != null)

@@ -55,14 +55,12 @@ internal static partial class AssemblyLoader
     
     internal static Assembly LoadAssemblyByName(String name)
     {
-        Assembly result = LoadAssemblyCore(name);
-        return result;
+        return LoadAssemblyCore(name);
     }
     
     private static Assembly OnAssemblyResolve(System.Object sender, ResolveEventArgs args)
     {
-        Assembly result = LoadAssemblyCore(args.Name);
-        return result;
+        return LoadAssemblyCore(args.Name);
     }
     
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -196,7 +194,7 @@ internal static partial class AssemblyLoader
     {
         public Version RequiredVersion;
         public Boolean HasVersion;
-        public String OtherPart;
+        public String SimpleName;
         public String Culture;
         public Boolean HasCulture;
         public String PublicKeyToken;
@@ -208,10 +206,10 @@ internal static partial class AssemblyLoader
             // parsing.
             this = default(AssemblyNameParts);
             this.RequiredVersion = new Version();
-            this.OtherPart = String.Empty;
+            this.SimpleName = String.Empty;
         
-            // Each comma-separated field is matched by prefix; an unmatched field, normally the
-            // simple name, replaces OtherPart, so the last one wins.
+            // Each comma-separated field is matched by prefix; an unmatched field is taken as the
+            // simple name, so the last one wins.
             foreach (String item in input.Split(','))
             {
                 String part = item.Trim();
@@ -240,7 +238,7 @@ internal static partial class AssemblyLoader
                 }
                 else
                 {
-                    this.OtherPart = part;
+                    this.SimpleName = part;
                 }
             }
         }

@@ -13,11 +13,10 @@ namespace Valnorio.Patcher
         public const String PatchExeFile = "Patch.exe";
         public const String PatchUpdaterFile = "PatchUpdater.exe";
         public const String BuggTracker = "BuggTracker.exe";
-        public static readonly String ManifestFile = TamperGuard.GetString(-2071580045);
+        public static readonly String VersionFile = TamperGuard.GetString(-2071580045);
         public static readonly String PatchLogFile = TamperGuard.GetString(-2071579887);
         public static readonly String LocalPatchDir = TamperGuard.GetString(-2071580090);
         public const String PatchJournalFile = "_journal.log";
-        // Four characters: RecoverFromJournal cuts this many off a backup's name.
         public const String BackupExt = ".old";
         public const String PatchFileGlob = "*" + BackupExt;
     }

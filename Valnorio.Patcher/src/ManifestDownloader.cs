@@ -30,15 +30,15 @@ public sealed class ManifestDownloader
 
         for (int i = 0; i < manifestFiles.Count; ++i)
         {
-            ManifestFile ef = manifestFiles[i];
+            ManifestFile file = manifestFiles[i];
 
             cancellationToken.ThrowIfCancellationRequested();
-            logProgress?.Report("Downloading: " + ef.Path);
-            string nativePath = Path.GetFullPath(Path.Combine(baseDir, ef.Path.Replace('/', Path.DirectorySeparatorChar)));
+            logProgress?.Report("Downloading: " + file.Path);
+            string nativePath = Path.GetFullPath(Path.Combine(baseDir, file.Path.Replace('/', Path.DirectorySeparatorChar)));
             if (!nativePath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException($"Manifest path {ef.Path} resolves outside the output directory.");
+                throw new InvalidDataException($"Manifest path {file.Path} resolves outside the output directory.");
             Directory.CreateDirectory(Path.GetDirectoryName(nativePath));
-            await DownloadSingleAsync(ef, nativePath, i, manifestFiles.Count, fileProgress, logProgress, cancellationToken).ConfigureAwait(false);
+            await DownloadSingleAsync(file, nativePath, i, manifestFiles.Count, fileProgress, logProgress, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -11,19 +11,19 @@ public sealed class ManifestVerifier
     private static readonly HashSet<string> ProtectedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         Constants.PatchLauncherFile, Constants.PatchExeFile, Constants.PatchUpdaterFile,
-        Constants.PatcherFile, Constants.ManifestFile,
+        Constants.PatcherFile, Constants.VersionFile,
         Constants.BuggTracker, Constants.PatchLogFile
     };
 
     private static readonly HashSet<string> ProtectedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        ".tmp", ".old"
+        ".tmp", Constants.BackupExt
     };
 
     private static bool IsPatchFile(string relativePath)
     {
         string name = Path.GetFileName(relativePath);
-        return name.StartsWith("_patch", StringComparison.OrdinalIgnoreCase) || name.Equals("_journal.log", StringComparison.OrdinalIgnoreCase);
+        return name.StartsWith("_patch", StringComparison.OrdinalIgnoreCase) || name.Equals(Constants.PatchJournalFile, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsProtected(string relativePath)
@@ -92,16 +92,16 @@ public sealed class ManifestVerifier
         // Check for extra files
         if (Directory.Exists(rootDir))
         {
-            string sep = Path.Combine(rootDir, Constants.LocalPatchDir);
+            string stagingDir = Path.Combine(rootDir, Constants.LocalPatchDir);
             string excludedJournal = Path.Combine(rootDir, Constants.PatchJournalFile);
-            string excludedManifest = Path.Combine(rootDir, Constants.ManifestFile);
+            string excludedVersionFile = Path.Combine(rootDir, Constants.VersionFile);
 
             foreach (var fullPath in Directory.EnumerateFiles(rootDir, "*", SearchOption.AllDirectories))
             {
                 token.ThrowIfCancellationRequested();
-                if (fullPath.StartsWith(sep, StringComparison.OrdinalIgnoreCase)) continue;
+                if (fullPath.StartsWith(stagingDir, StringComparison.OrdinalIgnoreCase)) continue;
                 if (string.Equals(fullPath, excludedJournal, StringComparison.OrdinalIgnoreCase)) continue;
-                if (string.Equals(fullPath, excludedManifest, StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(fullPath, excludedVersionFile, StringComparison.OrdinalIgnoreCase)) continue;
 
                 string relative = NormalizePath(PathUtility.GetRelativePath(rootDir, fullPath));
                 if (IsProtected(relative)) continue;

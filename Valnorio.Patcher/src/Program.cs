@@ -5,16 +5,16 @@ using System.Runtime.CompilerServices;
 
 internal static class Program
 {
-    private static Int32? requestedCode;
+    private static Int32? waitProcessId;
     
-    public static Int32? GetRequestedCode()
+    public static Int32? GetWaitProcessId()
     {
-        return requestedCode;
+        return waitProcessId;
     }
     
-    private static void SetRequestedCode(Int32? value)
+    private static void SetWaitProcessId(Int32? value)
     {
-        requestedCode = value;
+        waitProcessId = value;
     }
 
     [STAThread()]
@@ -24,8 +24,7 @@ internal static class Program
         {
             AssemblyLoader.RegisterAssemblyResolver();
             ResourceResolver.RegisterResourceResolver();
-            Int32? applyArg = ParseRequestedCode(args);
-            SetRequestedCode(applyArg);
+            SetWaitProcessId(ParseWaitProcessId(args));
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using (ProgressForm form = new ProgressForm())
@@ -49,7 +48,7 @@ internal static class Program
         }
     }
 
-    private static Int32? ParseRequestedCode(String[] args)
+    private static Int32? ParseWaitProcessId(String[] args)
     {
         // Stops at Length - 1 so args[i + 1] is always in range; a flag given as the last argument
         // is ignored.

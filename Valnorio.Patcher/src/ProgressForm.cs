@@ -23,8 +23,8 @@ public sealed partial class ProgressForm : Form
     private static readonly Color ErrorColor = Color.FromArgb(248, 113, 113);     // #F87171 – soft error red
 
     /// <summary>
-    /// The form owns this source; RunContext.ga passes its token to the update run, so Cancel stops
-    /// the run and lets the window close.
+    /// The form owns this source; RunContext.RunUpdateAsync passes its token to the update run, so
+    /// Cancel stops the run and lets the window close.
     /// </summary>
     private readonly Updater _updater = new Updater();
     private readonly CancellationTokenSource _cts = new CancellationTokenSource();
@@ -71,7 +71,7 @@ public sealed partial class ProgressForm : Form
             for (int i = 0; i < names.Length; i++)
             {
                 string n = names[i];
-                if (n.EndsWith(TamperGuard.bz(-2071580229), StringComparison.OrdinalIgnoreCase))
+                if (n.EndsWith(TamperGuard.GetString(-2071580229), StringComparison.OrdinalIgnoreCase))
                 {
                     using Stream? s = asm.GetManifestResourceStream(n);
                     if (s != null)
@@ -96,7 +96,7 @@ public sealed partial class ProgressForm : Form
     {
         // The form is fixed-size and not maximizable because every control below is placed at
         // absolute pixel offsets from this client size.
-        Text = TamperGuard.bz(-2071580264);
+        Text = TamperGuard.GetString(-2071580264);
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
         MinimizeBox = true;
@@ -104,7 +104,7 @@ public sealed partial class ProgressForm : Form
         ClientSize = new Size(560, 400);
         BackColor = BackgroundColor;
         ForeColor = TextColor;
-        Font = new Font(TamperGuard.bz(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point);
+        Font = new Font(TamperGuard.GetString(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point);
         AutoScaleMode = AutoScaleMode.Dpi;
         Icon = LoadIcon();
         ShowInTaskbar = true;
@@ -121,8 +121,8 @@ public sealed partial class ProgressForm : Form
         // Title
         _titleLabel = new Label
         {
-            Text = TamperGuard.bz(-2071580246),
-            Font = new Font(TamperGuard.bz(-2071580223), 14.0f, FontStyle.Bold, GraphicsUnit.Point),
+            Text = TamperGuard.GetString(-2071580246),
+            Font = new Font(TamperGuard.GetString(-2071580223), 14.0f, FontStyle.Bold, GraphicsUnit.Point),
             ForeColor = TextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -135,8 +135,8 @@ public sealed partial class ProgressForm : Form
         // Description
         _descriptionLabel = new Label
         {
-            Text = TamperGuard.bz(-2071580183),
-            Font = new Font(TamperGuard.bz(-2071580284), 11.0f, FontStyle.Regular, GraphicsUnit.Point),
+            Text = TamperGuard.GetString(-2071580183),
+            Font = new Font(TamperGuard.GetString(-2071580284), 11.0f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = TextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -150,7 +150,7 @@ public sealed partial class ProgressForm : Form
         _stepLabel = new Label
         {
             Text = string.Empty,
-            Font = new Font(TamperGuard.bz(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = MutedTextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -186,7 +186,7 @@ public sealed partial class ProgressForm : Form
         _counterLabel = new Label
         {
             Text = string.Empty,
-            Font = new Font(TamperGuard.bz(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = MutedTextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -199,7 +199,7 @@ public sealed partial class ProgressForm : Form
         _percentLabel = new Label
         {
             Text = string.Empty,
-            Font = new Font(TamperGuard.bz(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = TextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -213,7 +213,7 @@ public sealed partial class ProgressForm : Form
         _speedLabel = new Label
         {
             Text = string.Empty,
-            Font = new Font(TamperGuard.bz(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = MutedTextColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -243,7 +243,7 @@ public sealed partial class ProgressForm : Form
             BorderStyle = BorderStyle.None,
             BackColor = PanelColor,
             ForeColor = MutedTextColor,
-            Font = new Font(TamperGuard.bz(-2071580654), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580654), 8.5f, FontStyle.Regular, GraphicsUnit.Point),
             Dock = DockStyle.Fill,
             WordWrap = false,
             TabStop = false,
@@ -264,7 +264,7 @@ public sealed partial class ProgressForm : Form
         _errorLabel = new Label
         {
             Text = string.Empty,
-            Font = new Font(TamperGuard.bz(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
             ForeColor = ErrorColor,
             BackColor = BackgroundColor,
             AutoSize = false,
@@ -279,11 +279,11 @@ public sealed partial class ProgressForm : Form
         // Cancel button – bottom-right corner
         _cancelButton = new Button
         {
-            Text = TamperGuard.bz(-2071580671),
+            Text = TamperGuard.GetString(-2071580671),
             FlatStyle = FlatStyle.Flat,
             BackColor = PanelColor,
             ForeColor = TextColor,
-            Font = new Font(TamperGuard.bz(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
+            Font = new Font(TamperGuard.GetString(-2071580284), 9.0f, FontStyle.Regular, GraphicsUnit.Point),
             Size = new Size(96, 30),
             Location = new Point(ClientSize.Width - 24 - 96, ClientSize.Height - 24 - 30),
             Cursor = Cursors.Hand,
@@ -314,18 +314,18 @@ public sealed partial class ProgressForm : Form
         {
             // The update runs on the thread pool; its progress and log lines
             // come back to this window through the two Progress instances.
-            context.AlProgress = new Progress<Updater.ProgressUpdate>(OnProgress);
+            context.UpdateProgress = new Progress<Updater.ProgressUpdate>(OnProgress);
             context.TextProgress = new Progress<string>(Log);
-            await Task.Run(() => context.ga());
+            await Task.Run(() => context.RunUpdateAsync());
             completed = true;
         }
         catch (OperationCanceledException)
         {
-            ShowError(TamperGuard.bz(-2071580409));
+            ShowError(TamperGuard.GetString(-2071580409));
         }
         catch (Exception ex)
         {
-            AppendLog(TamperGuard.bz(-2071580368) + ex);
+            AppendLog(TamperGuard.GetString(-2071580368) + ex);
             ShowError(ex.Message);
         }
         finally
@@ -339,7 +339,7 @@ public sealed partial class ProgressForm : Form
         if (!completed)
             return;
 
-        _descriptionLabel.Text = TamperGuard.bz(-2071580379);
+        _descriptionLabel.Text = TamperGuard.GetString(-2071580379);
         _stepLabel.Text = string.Empty;
         // Forces a full bar even if the last report fell short of 100%.
         _barFill.Width = _barTrack.Width;
@@ -360,39 +360,39 @@ public sealed partial class ProgressForm : Form
     // ─────────────────────────────────────────────────────────────────────────
     private void OnProgress(Updater.ProgressUpdate update)
     {
-        if (!string.IsNullOrEmpty(update.jf()))
-            _descriptionLabel.Text = update.jf();
-        _stepLabel.Text = update.jg() ?? string.Empty;
+        if (!string.IsNullOrEmpty(update.GetStatus()))
+            _descriptionLabel.Text = update.GetStatus();
+        _stepLabel.Text = update.GetDetail() ?? string.Empty;
 
         // Overall progress: the steps already finished plus the fraction
         // of the current step, when the current step reports a size.
-        if (update.od() > 0)
+        if (update.GetTotalFiles() > 0)
         {
-            double step = 1.0 / update.od();
+            double step = 1.0 / update.GetTotalFiles();
             // Positions are 1-based: at position 3 of 4 with step 0.25, two steps (0.5) count as
             // done.
-            double done = Math.Max(0, update.ob() - 1) * step; // steps already finished
+            double done = Math.Max(0, update.GetCompletedFiles() - 1) * step; // steps already finished
             // With a size, 3 of 4 with 50 of 100 bytes gives 0.5 + 0.25 * 0.5 = 0.625; without
             // one, the current step counts as complete, 0.75. Both are capped at 1.
-            double ratio = update.oe() > 0
-                ? Math.Min(1.0, done + step * ((double)update.oc() / update.oe()))
-                : Math.Min(1.0, update.ob() * step);
+            double ratio = update.GetTotalBytes() > 0
+                ? Math.Min(1.0, done + step * ((double)update.GetCompletedBytes() / update.GetTotalBytes()))
+                : Math.Min(1.0, update.GetCompletedFiles() * step);
             _barFill.Width = (int)Math.Round(_barTrack.Width * ratio);
         }
 
-        _counterLabel.Text = FormatCounter(update.jf() ?? string.Empty, update.ob(), update.od());
+        _counterLabel.Text = FormatCounter(update.GetStatus() ?? string.Empty, update.GetCompletedFiles(), update.GetTotalFiles());
 
         // Percent and speed need both a known size and an item label, since the label keys the
         // speed average.
-        if (update.oe() > 0 && !string.IsNullOrEmpty(update.jg()))
+        if (update.GetTotalBytes() > 0 && !string.IsNullOrEmpty(update.GetDetail()))
         {
-            int pct = (int)Math.Round(100.0 * update.oc() / update.oe());
-            _percentLabel.Text = pct + TamperGuard.bz(-2071580618);
+            int pct = (int)Math.Round(100.0 * update.GetCompletedBytes() / update.GetTotalBytes());
+            _percentLabel.Text = pct + TamperGuard.GetString(-2071580618);
             _percentLabel.Visible = true;
 
             // Estimated download speed shown alongside it, using an
             // exponential moving average so the readout settles down.
-            UpdateSpeed(update.jg(), update.oc());
+            UpdateSpeed(update.GetDetail(), update.GetCompletedBytes());
             _speedLabel.Text = FormatSpeed(_speedBytesPerSecond);
             _speedLabel.Visible = _speedBytesPerSecond > 0;
         }
@@ -450,14 +450,14 @@ public sealed partial class ProgressForm : Form
     private static string FormatSpeed(double bytesPerSecond)
     {
         if (bytesPerSecond <= 0) return string.Empty;
-        string[] units = new[] { TamperGuard.bz(-2071580626), TamperGuard.bz(-2071580640), TamperGuard.bz(-2071580581), TamperGuard.bz(-2071580594) };
+        string[] units = new[] { TamperGuard.GetString(-2071580626), TamperGuard.GetString(-2071580640), TamperGuard.GetString(-2071580581), TamperGuard.GetString(-2071580594) };
         int u = 0;
         double v = bytesPerSecond;
         // Divides by 1024 until under 1024 or the largest unit is reached, so 1,572,864 B/s
         // becomes 1.5 in the third unit.
         while (v >= 1024 && u < units.Length - 1) { v /= 1024; u++; }
         // Values of 10 or more and smaller values use different format strings.
-        return v >= 10 ? string.Format(TamperGuard.bz(-2071580607), v, units[u]) : string.Format(TamperGuard.bz(-2071580559), v, units[u]);
+        return v >= 10 ? string.Format(TamperGuard.GetString(-2071580607), v, units[u]) : string.Format(TamperGuard.GetString(-2071580559), v, units[u]);
     }
 
     private static string FormatCounter(string label, int position, int total)
@@ -468,12 +468,12 @@ public sealed partial class ProgressForm : Form
         // Derive a short kind prefix from the item label so the counter
         // makes sense even when the window is narrow.
         string kind =
-            label.StartsWith(TamperGuard.bz(-2071580573), StringComparison.OrdinalIgnoreCase) ? TamperGuard.bz(-2071580505) :
-            label.StartsWith(TamperGuard.bz(-2071580525), StringComparison.OrdinalIgnoreCase) ? TamperGuard.bz(-2071580525) :
-            label.StartsWith(TamperGuard.bz(-2071580483), StringComparison.OrdinalIgnoreCase) ? TamperGuard.bz(-2071580483) :
-            TamperGuard.bz(-2071580500);
+            label.StartsWith(TamperGuard.GetString(-2071580573), StringComparison.OrdinalIgnoreCase) ? TamperGuard.GetString(-2071580505) :
+            label.StartsWith(TamperGuard.GetString(-2071580525), StringComparison.OrdinalIgnoreCase) ? TamperGuard.GetString(-2071580525) :
+            label.StartsWith(TamperGuard.GetString(-2071580483), StringComparison.OrdinalIgnoreCase) ? TamperGuard.GetString(-2071580483) :
+            TamperGuard.GetString(-2071580500);
 
-        return string.Format(TamperGuard.bz(-2071580458), kind, position, total);
+        return string.Format(TamperGuard.GetString(-2071580458), kind, position, total);
     }
 
     private void Log(string line)
@@ -503,7 +503,7 @@ public sealed partial class ProgressForm : Form
         // Show an inline error message and switch the button to a close one.
         _errorLabel.Text = message;
         _errorLabel.Visible = true;
-        _cancelButton.Text = TamperGuard.bz(-2071580424);
+        _cancelButton.Text = TamperGuard.GetString(-2071580424);
         _cancelButton.Enabled = true;
         // Removing first makes repeated calls attach the handler only once; the cancel handler
         // stays attached too and runs first on each click.
@@ -524,7 +524,7 @@ public sealed partial class ProgressForm : Form
             _cts.Cancel();
         // Disabled after one click; a later ShowError re-enables it as the close button.
         _cancelButton.Enabled = false;
-        _cancelButton.Text = TamperGuard.bz(-2071580436);
+        _cancelButton.Text = TamperGuard.GetString(-2071580436);
     }
 
     private void ProgressForm_HandleCreated(object sender, EventArgs e)
@@ -551,12 +551,12 @@ public sealed partial class ProgressForm : Form
     private sealed partial class RunContext
     {
         public ProgressForm Owner;
-        public Progress<Updater.ProgressUpdate> AlProgress;
+        public Progress<Updater.ProgressUpdate> UpdateProgress;
         public Progress<string> TextProgress;
 
-        public Task ga()
+        public Task RunUpdateAsync()
         {
-            return Owner._updater.UpdateAsync(AlProgress, TextProgress, Owner._cts.Token);
+            return Owner._updater.UpdateAsync(UpdateProgress, TextProgress, Owner._cts.Token);
         }
     }
 }

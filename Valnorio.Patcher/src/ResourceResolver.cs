@@ -39,11 +39,11 @@ internal static partial class ResourceResolver
         // Only requests from this executable are served; resource lookups from any other assembly
         // fall through to the runtime.
         if ((object)args.RequestingAssembly != (object)ResourceResolver.executable)
-            return (Assembly)null;
+            return null;
         // Returning null while already resolving breaks recursion when loading the holder's
         // assembly raises another ResourceResolve.
         if (ResourceResolver.inResolution)
-            return (Assembly)null;
+            return null;
         return ResourceResolver.ResolveResource(args.Name);
     }
     
@@ -61,7 +61,7 @@ internal static partial class ResourceResolver
             // Names absent from the map resolve to null, letting the runtime continue its normal
             // failure path.
             if (!ResourceResolver.map.TryGetValue(name, out holder))
-                return (Assembly)null;
+                return null;
             result = holder.GetAssembly();
         }
         finally
@@ -79,30 +79,26 @@ internal static partial class ResourceResolver
         {
             // Locks on the assembly object itself, so any other code locking the same assembly
             // shares this lock.
-            Monitor.Enter((object)ResourceResolver.executable);
+            Monitor.Enter(ResourceResolver.executable);
             try
             {
                 if (ResourceResolver.map == null)
                 {
-                    String str1 = TamperGuard.GetString(-2071578342);
-                    String[] strArray1 = str1.Split(':');
-                    Int32 length = strArray1.Length;
+                    String encodedMap = TamperGuard.GetString(-2071578342);
+                    String[] groups = encodedMap.Split(':');
                     // Each colon-separated group is "data|name|name...": the first field feeds one
                     // holder and every later field is a resource name mapped to it. A group
                     // "d|a|b" maps both a and b to one holder.
-                    Dictionary<String, AssemblyHolder> dictionary = new Dictionary<String, AssemblyHolder>(1, (IEqualityComparer<String>)StringComparer.Ordinal);
-                    for (Int32 index = 0; index < length; ++index)
+                    Dictionary<String, AssemblyHolder> dictionary = new Dictionary<String, AssemblyHolder>(1, StringComparer.Ordinal);
+                    for (Int32 index = 0; index < groups.Length; ++index)
                     {
-                        String inlineAssemblyPart = strArray1[index];
-                        String[] strArray2 = inlineAssemblyPart.Split('|');
-                        ResourceResolver.AssemblyHolder holder = new ResourceResolver.AssemblyHolder(strArray2[0]);
-                        Int32 num = strArray2.Length;
+                        String[] fields = groups[index].Split('|');
+                        ResourceResolver.AssemblyHolder holder = new ResourceResolver.AssemblyHolder(fields[0]);
                         // Uses != on purpose; a group with only a data field adds no names. A name
                         // repeated across groups makes Add throw.
-                        for (Int32 index2 = 1; index2 != num; ++index2)
+                        for (Int32 index2 = 1; index2 != fields.Length; ++index2)
                         {
-                            String name = strArray2[index2];
-                            dictionary.Add(name, holder);
+                            dictionary.Add(fields[index2], holder);
                         }
                     }
                     // Published only after the dictionary is complete, so readers never see a
@@ -112,7 +108,7 @@ internal static partial class ResourceResolver
             }
             finally
             {
-                Monitor.Exit((object)ResourceResolver.executable);
+                Monitor.Exit(ResourceResolver.executable);
             }
         }
     }

@@ -10,9 +10,4 @@ internal static class TamperGuard
     {
         return id.ToString(CultureInfo.InvariantCulture);
     }
-
-    internal static String bz(Int32 id)
-    {
-        return GetString(id);
-    }
 }

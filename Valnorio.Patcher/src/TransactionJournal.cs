@@ -43,19 +43,18 @@ public sealed class TransactionJournal
         AppendJournal("INSTALLED " + relativePath);
     }
 
-    public void DeleteFile(string rootRelativePath)
+    public void DeleteFile(string path)
     {
-        rootRelativePath = ResolveInRoot(rootRelativePath);
-        if (!File.Exists(rootRelativePath)) return;
-        string relative = PathUtility.GetRelativePath(_rootDir, rootRelativePath).Replace('\\', '/');
+        path = ResolveInRoot(path);
+        if (!File.Exists(path)) return;
+        string relative = PathUtility.GetRelativePath(_rootDir, path).Replace('\\', '/');
         AppendJournal("DELETE " + relative);
-        File.Delete(rootRelativePath);
+        File.Delete(path);
         AppendJournal("INSTALLED " + relative);
     }
 
     public void CleanupTempFiles()
     {
-        string currentFile = null;
         try
         {
             File.Delete(_journalPath);
@@ -64,8 +63,7 @@ public sealed class TransactionJournal
 
         foreach (var file in Directory.EnumerateFiles(_rootDir, Constants.PatchFileGlob, SearchOption.AllDirectories))
         {
-            currentFile = file;
-            try { File.Delete(currentFile); } catch { }
+            try { File.Delete(file); } catch { }
         }
     }
 
@@ -75,7 +73,7 @@ public sealed class TransactionJournal
 
         foreach (var file in Directory.EnumerateFiles(_rootDir, Constants.PatchFileGlob, SearchOption.AllDirectories))
         {
-            string dest = file.Substring(0, file.Length - 4);
+            string dest = file.Substring(0, file.Length - Constants.BackupExt.Length);
             if (File.Exists(dest))
             {
                 try { File.Delete(file); } catch { }

@@ -23,7 +23,7 @@ public sealed partial class Updater
         // The manifest URL is a hidden string; VALNORIO_MANIFEST_URL, when set, points the run elsewhere.
         String manifestUrl = Environment.GetEnvironmentVariable("VALNORIO_MANIFEST_URL") ?? TamperGuard.GetString(-2071579531);
 
-        Nullable<Int32> waitProcessId = Program.GetRequestedCode();
+        Nullable<Int32> waitProcessId = Program.GetWaitProcessId();
         if (waitProcessId.HasValue)
         {
             Int32 processId = waitProcessId.GetValueOrDefault();
@@ -64,7 +64,7 @@ public sealed partial class Updater
         }
 
         ManifestVerifier verifier = new ManifestVerifier();
-        ManifestVerifier.VerificationResult result = await verifier.VerifyFilesAsync(manifest, baseDirectory, new Action<Int32, Int32, String>(holder.OnProgress), log, cancellationToken).ConfigureAwait(false);
+        ManifestVerifier.VerificationResult result = await verifier.VerifyFilesAsync(manifest, baseDirectory, holder.OnProgress, log, cancellationToken).ConfigureAwait(false);
 
         // Nothing to change still rewrites the version file and relaunches, so the recorded
         // version matches the manifest.
@@ -110,8 +110,8 @@ public sealed partial class Updater
             holder.Progress.Report(info);
         }
 
-        Progress<ManifestDownloader.DownloadProgress> downloadProgress = new Progress<ManifestDownloader.DownloadProgress>(new Action<ManifestDownloader.DownloadProgress>(holder.OnProgress));
-        await downloader.DownloadAllAsync((IReadOnlyList<ManifestFile>)result.GetFilesToDownload(), stagingDirectory, (IProgress<ManifestDownloader.DownloadProgress>)downloadProgress, log, cancellationToken).ConfigureAwait(false);
+        Progress<ManifestDownloader.DownloadProgress> downloadProgress = new Progress<ManifestDownloader.DownloadProgress>(holder.OnProgress);
+        await downloader.DownloadAllAsync(result.GetFilesToDownload(), stagingDirectory, downloadProgress, log, cancellationToken).ConfigureAwait(false);
 
         if (holder.Progress != null)
         {
@@ -137,11 +137,11 @@ public sealed partial class Updater
         foreach (String absolutePath in result.GetFilesToDelete())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            String remoteKey = PathUtility.GetRelativePath(baseDirectory, absolutePath).Replace('\\', '/');
+            String relativePath = PathUtility.GetRelativePath(baseDirectory, absolutePath).Replace('\\', '/');
             try
             {
                 journal.DeleteFile(absolutePath);
-                log?.Report(String.Concat(TamperGuard.GetString(-2071578625), remoteKey));
+                log?.Report(String.Concat(TamperGuard.GetString(-2071578625), relativePath));
             }
             catch (OperationCanceledException)
             {
@@ -150,7 +150,7 @@ public sealed partial class Updater
             catch (Exception ex)
             {
                 failedCount++;
-                log?.Report(String.Concat(new String[] { TamperGuard.GetString(-2071578641), remoteKey, TamperGuard.GetString(-2071579105), ex.Message, TamperGuard.GetString(-2071579134) }));
+                log?.Report(String.Concat(new String[] { TamperGuard.GetString(-2071578641), relativePath, TamperGuard.GetString(-2071579105), ex.Message, TamperGuard.GetString(-2071579134) }));
             }
         }
 
@@ -198,9 +198,8 @@ public sealed partial class Updater
         try
         {
             String versionFile = Path.Combine(directory, TamperGuard.GetString(-2071580045));
-            String versionText = version.ToString();
             // Write failures are swallowed; the version is recorded on a best-effort basis.
-            File.WriteAllText(versionFile, versionText);
+            File.WriteAllText(versionFile, version.ToString());
         }
         catch { }
         return Task.CompletedTask;
@@ -216,28 +215,28 @@ public sealed partial class Updater
 
     private static String GetBaseUrl(String url)
     {
-        Int32 num = url.LastIndexOf('/');
+        Int32 lastSlash = url.LastIndexOf('/');
         // A URL with no slash, or only a leading one, is returned unchanged.
-        if (num <= 0)
+        if (lastSlash <= 0)
             return url;
-        return url.Substring(0, num);
+        return url.Substring(0, lastSlash);
     }
 
     private static String FormatSize(Int64 size)
     {
-        String[] strArray1 = new String[4]
+        String[] units = new String[4]
         {
             TamperGuard.GetString(-2071578918),
             TamperGuard.GetString(-2071578926),
             TamperGuard.GetString(-2071578933),
             TamperGuard.GetString(-2071578884)
         };
-        Double num = (Double)size;
+        Double value = size;
         Int32 index = 0;
         // Divides by 1024 until under 1024 or at the largest unit: 5,242,880 gives 5 in the third
         // unit.
-        for (; num >= 1024.0 && index < strArray1.Length - 1; num /= 1024.0, index++) ;
-        return String.Format(TamperGuard.GetString(-2071578891), num, strArray1[index]);
+        for (; value >= 1024.0 && index < units.Length - 1; value /= 1024.0, index++) ;
+        return String.Format(TamperGuard.GetString(-2071578891), value, units[index]);
     }
 
     public sealed partial class ProgressUpdate
@@ -257,12 +256,12 @@ public sealed partial class Updater
         internal void SetTotal(Int32 files) { totalFiles = files; }
         internal void SetTotal(Int64 bytes) { totalBytes = bytes; }
         internal void SetPosition(Int32 file, Int64 bytes, String item) { completedFiles = file; completedBytes = bytes; detail = item; }
-        internal String jf() { return status; }
-        internal String jg() { return detail; }
-        internal Int32 ob() { return completedFiles; }
-        internal Int64 oc() { return completedBytes; }
-        internal Int32 od() { return totalFiles; }
-        internal Int64 oe() { return totalBytes; }
+        internal String GetStatus() { return status; }
+        internal String GetDetail() { return detail; }
+        internal Int32 GetCompletedFiles() { return completedFiles; }
+        internal Int64 GetCompletedBytes() { return completedBytes; }
+        internal Int32 GetTotalFiles() { return totalFiles; }
+        internal Int64 GetTotalBytes() { return totalBytes; }
     }
 
     private sealed partial class ProgressHolder

@@ -63,7 +63,7 @@ public sealed class PatcherTests : IDisposable
         // A manifest path with ".." is skipped by the verifier, nothing is written outside the folder.
         Assert.False(File.Exists(Path.Combine(dir, outside)));
         Assert.Contains("Skip invalid path: " + outside, log);
-        Assert.Contains(updates, u => u.jg() == "sub/b.bin" && u.ob() == 2 && u.od() == 2 && u.oe() == 200000 && u.oc() == u.oe());
+        Assert.Contains(updates, u => u.GetDetail() == "sub/b.bin" && u.GetCompletedFiles() == 2 && u.GetTotalFiles() == 2 && u.GetTotalBytes() == 200000 && u.GetCompletedBytes() == u.GetTotalBytes());
 
         log.Clear();
         await Run();
@@ -76,13 +76,13 @@ public sealed class PatcherTests : IDisposable
         Publish(1);
         using (System.Diagnostics.Process sleeper = System.Diagnostics.Process.Start("sleep", "4"))
         {
-            MethodInfo parse = typeof(Program).GetMethod("ParseRequestedCode", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo parse = typeof(Program).GetMethod("ParseWaitProcessId", BindingFlags.NonPublic | BindingFlags.Static);
             SetWaitFlag((Int32?)parse.Invoke(null, new Object[] { new[] { TamperGuard.GetString(-2071579863), sleeper.Id.ToString() } }));
             await Run();
             Assert.True(sleeper.HasExited);
             Assert.Equal(0, sleeper.ExitCode); // it ended by itself, within the 30 s
         }
-        Assert.Equal(TamperGuard.GetString(-2071579462), updates[0].jf());
+        Assert.Equal(TamperGuard.GetString(-2071579462), updates[0].GetStatus());
     }
 
     [Fact]
@@ -160,7 +160,7 @@ public sealed class PatcherTests : IDisposable
 
     static void SetWaitFlag(Int32? pid)
     {
-        typeof(Program).GetField("requestedCode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, pid);
+        typeof(Program).GetField("waitProcessId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, pid);
     }
 
     Task Run()
@@ -168,7 +168,7 @@ public sealed class PatcherTests : IDisposable
         return new Updater().UpdateAsync(new Sink<Updater.ProgressUpdate>(u =>
         {
             lock (updates) updates.Add(u);
-            if (slow && u.oc() > 0) cts.Cancel();
+            if (slow && u.GetCompletedBytes() > 0) cts.Cancel();
         }), new Sink<String>(l => { lock (log) log.Add(l); }), cts.Token);
     }
 
