@@ -29,11 +29,11 @@ public abstract partial class Annotation
 public sealed partial class CaptureOptions
 {
     public string? TextInput { get; set; }
-    public int TextSize { get => _volumeLevel; set => _volumeLevel = value; }
+    public int TextSize { get => _textSize; set => _textSize = value; }
     public string FontFamily => _selectedFont;
     public bool TextIsBold { get; set; }
     public Rectangle TextAnnotationBoundaries { get => Bounds; set => Bounds = value; }
-    public int UserInput { set => _volumeLevel = value; }
+    public int UserInput { set => _textSize = value; }
 
     /// <summary>Folder name, under the user's pictures, of the local screenshot copies.</summary>
     public string ScreenshotSaveFolder => _screenshotSaveFolder;

@@ -51,7 +51,7 @@ public partial class DesktopApp : Application
         {
             await viewModel.InitializeAsync();
             // Runs only after the view model step completes.
-            BackgroundTasks.avz();
+            BackgroundTasks.DeleteOldTempFiles();
 
             Console.WriteLine("Async initialization completed");
         }

@@ -8,7 +8,7 @@ public static class BackgroundTasks
     private static readonly TimeSpan MaxTempAge = TimeSpan.FromDays(1);
 
     /// <summary>Deletes capture and recording temp files left from earlier days.</summary>
-    public static void avz()
+    public static void DeleteOldTempFiles()
     {
         _ = Task.Run(() =>
         {

@@ -7,9 +7,9 @@ public sealed partial class CaptureOptions : Annotation
     private string _selectedFont = string.Empty;
     private string _screenshotSaveFolder = "Valnorio_Screenshots";
     /// <summary>
-    /// Default volume level; the range it is measured in is not defined here.
+    /// Default text size, in points.
     /// </summary>
-    private int _volumeLevel = 16;
+    private int _textSize = 16;
 	
     public CaptureOptions()
     {

@@ -80,12 +80,12 @@ public sealed partial class EditorWindow
         _mouseDownPosition = PositionOf(e);
         _isMouseDown = true;
         _isDragging = false;
-        _cloneSourceAnnotation = _viewModel.TextAt(_mouseDownPosition);
+        _pressedText = _viewModel.TextAt(_mouseDownPosition);
 
         var now = DateTime.Now;
         bool isDoubleClick = (now - _lastClickTime).TotalMilliseconds < DoubleClickMilliseconds;
         _lastClickTime = isDoubleClick ? DateTime.MinValue : now;
-        if (isDoubleClick && _cloneSourceAnnotation is CaptureOptions text)
+        if (isDoubleClick && _pressedText is CaptureOptions text)
         {
             _isMouseDown = false;
             await ShowTextInputDialog(text);
@@ -131,7 +131,7 @@ public sealed partial class EditorWindow
             if (drawn != null)
                 _viewModel.DrawNewAnnotation(drawn);
         }
-        else if (_cloneSourceAnnotation == null)
+        else if (_pressedText == null)
         {
             // A click on free space places a new text there.
             _textAnnotationStart = _mouseDownPosition;

@@ -22,7 +22,7 @@ public sealed partial class EditorWindow : Window
     private bool _isMouseDown;
     private bool _isDragging;
     private Annotation? _currentDrawingAnnotation;
-    private Annotation? _cloneSourceAnnotation;
+    private Annotation? _pressedText;
     private Bitmap? _originalBitmap;
     private bool _isBoundsUpdate;
     private string? _editorResult;
@@ -75,7 +75,7 @@ public sealed partial class EditorWindow : Window
         if (properties != null && !string.IsNullOrWhiteSpace(properties.Text))
         {
             options.TextInput = properties.Text;
-            options.UserInput = properties.Input;
+            options.UserInput = properties.Size;
             // The 1x1 bitmap exists only to obtain a Graphics for MeasureString; nothing is drawn
             // on it.
             using (var tempBmp = new System.Drawing.Bitmap(1, 1))
@@ -110,7 +110,7 @@ public sealed partial class EditorWindow : Window
         if (properties != null && !string.IsNullOrWhiteSpace(properties.Text))
         {
             options.TextInput = properties.Text;
-            options.UserInput = properties.Input;
+            options.UserInput = properties.Size;
             using (var tempBmp = new System.Drawing.Bitmap(1, 1))
             {
                 using (var g = System.Drawing.Graphics.FromImage(tempBmp))

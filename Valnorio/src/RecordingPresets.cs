@@ -7,9 +7,9 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 /// <summary>A frame-rate preset of the settings dialog.</summary>
-public sealed class CompositeKey2
+public sealed class FpsOption
 {
-    public CompositeKey2(int fps, string label) { Fps = fps; Label = label; }
+    public FpsOption(int fps, string label) { Fps = fps; Label = label; }
     public int Fps { get; }
     public string Label { get; }
 }

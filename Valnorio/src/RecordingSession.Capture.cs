@@ -57,7 +57,7 @@ public sealed partial class RecordingSession
         var first = await Task.WhenAny(started.Task, Task.Delay(TimeSpan.FromSeconds(10)));
         if (first != started.Task || !started.Task.Result)
         {
-            RecoverPendingRecordingInternal();
+            ReleaseRecorder();
             return false;
         }
 
@@ -85,7 +85,7 @@ public sealed partial class RecordingSession
     /// Releases the recorder (ending an unfinished one) and its completion source; the recording
     /// path stays for the caller's file checks.
     /// </summary>
-    private void RecoverPendingRecordingInternal()
+    private void ReleaseRecorder()
     {
         _recorder?.Dispose();
         _recorder = null;

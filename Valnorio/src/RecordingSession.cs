@@ -70,7 +70,7 @@ public sealed partial class RecordingSession : IDisposable
             SetIsPaused(false);
             SetAudioMuted(false);
             SetCameraEnabled(false);
-            RecoverPendingRecordingInternal();
+            ReleaseRecorder();
         }
 
         // Check if file exists
@@ -112,6 +112,6 @@ public sealed partial class RecordingSession : IDisposable
         {
             StopRecording();
         }
-        RecoverPendingRecordingInternal();
+        ReleaseRecorder();
     }
 }

@@ -31,10 +31,10 @@ public sealed partial class RecordingSettingsViewModel
     }
 
     /// <summary>60 fps is a paid preset: on the free tier the choice goes back to the first preset.</summary>
-    private bool IsRefused(CompositeKey2 fps) => !IsPremium && fps.Fps > FpsOptions[0].Fps;
+    private bool IsRefused(FpsOption fps) => !IsPremium && fps.Fps > FpsOptions[0].Fps;
 
     // Put back after the binding has written the choice, so the view shows the refusal too.
-    partial void OnSelectedFpsChanged(CompositeKey2 value)
+    partial void OnSelectedFpsChanged(FpsOption value)
     {
         if (IsRefused(value))
             Dispatcher.UIThread.Post(() => SelectedFps = FpsOptions[0]);

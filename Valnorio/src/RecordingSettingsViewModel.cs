@@ -64,10 +64,10 @@ public sealed partial class RecordingSettingsViewModel : ContentView
     /// <summary>
     /// Frame rate presets the user can choose from.
     /// </summary>
-    public IReadOnlyList<CompositeKey2> FpsOptions { get; } = new[]
+    public IReadOnlyList<FpsOption> FpsOptions { get; } = new[]
     {
-        new CompositeKey2(30, "30 fps - standard, smaller files"),
-        new CompositeKey2(60, "60 fps - smoother motion (paid)")
+        new FpsOption(30, "30 fps - standard, smaller files"),
+        new FpsOption(60, "60 fps - smoother motion (paid)")
     };
 
     /// <summary>
@@ -85,7 +85,7 @@ public sealed partial class RecordingSettingsViewModel : ContentView
     /// FpsOptions.
     /// </summary>
     [ObservableProperty]
-    private CompositeKey2 _selectedFps = new(30, string.Empty);
+    private FpsOption _selectedFps = new(30, string.Empty);
 
     [ObservableProperty]
     private NamedId _selectedBitrate = new(3000, string.Empty);
@@ -112,10 +112,10 @@ public sealed partial class RecordingSettingsViewModel : ContentView
         // Fire-and-forget: the constructor returns before the device list arrives, so the view
         // first shows the loading placeholders. An exception thrown here is not observed by any
         // caller.
-        _ = ApplyMicrophoneSelection();
+        _ = LoadAudioDevicesAsync();
     }
 
-    private async Task ApplyMicrophoneSelection()
+    private async Task LoadAudioDevicesAsync()
     {
         var microphones = await ProfileKeys.GetMicrophonesAsync();
         // Clearing first keeps the list free of duplicates if this runs more than once.

@@ -318,7 +318,7 @@ public sealed partial class ScreenshotViewModel : ContentView
     [RelayCommand]
     private async Task OpenSettings()
     {
-        var dialog = new EditorWindow2 { DataContext = new RecordingSettingsViewModel(Settings) };
+        var dialog = new SettingsWindow { DataContext = new RecordingSettingsViewModel(Settings) };
         var owner = (Avalonia.Application.Current!.ApplicationLifetime
                    as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         await dialog.ShowDialog(owner!);
@@ -494,11 +494,11 @@ public sealed partial class ScreenshotViewModel : ContentView
 
     // -- Hotkeys -------------------------------------------------------------
 
-    private async Task HandleHotkeyAsync(ActionDelegate hotkey)
+    private async Task HandleHotkeyAsync(ActionDelegate action)
     {
         try
         {
-            switch (hotkey)
+            switch (action)
             {
                 case ActionDelegate.CaptureFullscreen:
                     await CaptureFullscreenCommand.ExecuteAsync(null);

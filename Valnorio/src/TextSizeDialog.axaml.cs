@@ -24,7 +24,7 @@ public sealed partial class TextSizeDialog : Window
     }
 
     private void OkButton_Click(object? sender, RoutedEventArgs e) =>
-        Close(new ConfigOptions { Text = _textInput!.Text, Input = (int)(_sizeInput!.Value ?? 16) });
+        Close(new ConfigOptions { Text = _textInput!.Text, Size = (int)(_sizeInput!.Value ?? 16) });
 
     private void CancelButton_Click(object? sender, RoutedEventArgs e) => Close(null);
 }

@@ -289,13 +289,13 @@ public sealed partial class VideoPlayerWindow
     /// ffmpeg arguments writing the trimmed (-ss/-to) and cropped part of the video as MP4. A
     /// supported encoder found in ffmpeg's list is used, else libx264.
     /// </summary>
-    private string BuildArguments(string outputPath, bool isSupported)
+    private string BuildArguments(string outputPath, bool hasPreferredEncoder)
     {
         var crop = CropBounds();
         string trim = _trimStartMs > 0 ? FormattableString.Invariant($" -ss {_trimStartMs / 1000.0:0.###}") : string.Empty;
         if (_trimEndMs > _trimStartMs)
             trim += FormattableString.Invariant($" -to {_trimEndMs / 1000.0:0.###}");
-        string encoder = isSupported ? StringCache.GetString(1641705180) : "libx264";
+        string encoder = hasPreferredEncoder ? StringCache.GetString(1641705180) : "libx264";
         return $"-hide_banner -v error -y{trim} -i \"{_videoPath}\" -vf crop={crop.Width}:{crop.Height}:{crop.X}:{crop.Y} " +
                $"-c:v {encoder} -pix_fmt yuv420p -c:a copy -f mp4 \"{outputPath}\"";
     }
@@ -317,5 +317,5 @@ public sealed partial class VideoPlayerWindow
     }
 
     /// <summary>ffmpeg's list of encoders.</summary>
-    private string ReadToolOutput() => RunProcess("-hide_banner -encoders").output;
+    private string ReadEncoderList() => RunProcess("-hide_banner -encoders").output;
 }

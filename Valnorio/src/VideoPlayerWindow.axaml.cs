@@ -108,8 +108,8 @@ public sealed partial class VideoPlayerWindow : Window
             string outputPath = Path.Combine(directory, fileName + StringCache.GetString(1641705115));
             // The support check runs before the arguments are built, because the argument set
             // depends on it.
-            bool isSupported = await ValidateOutputAsync();
-            string arguments = BuildArguments(outputPath, isSupported);
+            bool hasPreferredEncoder = await HasPreferredEncoderAsync();
+            string arguments = BuildArguments(outputPath, hasPreferredEncoder);
             (int exitCode, string output) = await Task.Run(() => RunProcess(arguments));
             if (exitCode != 0)
             {
@@ -147,11 +147,11 @@ public sealed partial class VideoPlayerWindow : Window
     /// Any failure while reading the tool output is treated as "not supported" rather than thrown,
     /// so saving still goes ahead.
     /// </summary>
-    async Task<bool> ValidateOutputAsync()
+    async Task<bool> HasPreferredEncoderAsync()
     {
         try
         {
-            string output = await Task.Run<string>(ReadToolOutput);
+            string output = await Task.Run(ReadEncoderList);
             return output.Contains(StringCache.GetString(1641705180), StringComparison.OrdinalIgnoreCase);
         }
         catch

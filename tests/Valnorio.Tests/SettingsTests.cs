@@ -57,7 +57,7 @@ public class SettingsTests
     public async Task RecordCombination_Save_Reopen_KeepsChoices_InFileAndCaller()
     {
         var (app, vm) = await Open();
-        var dialog = new EditorWindow2 { DataContext = vm };
+        var dialog = new SettingsWindow { DataContext = vm };
         dialog.Show();
 
         vm.RecordHotkeyCommand.Execute("RecordSelectedWindow");

@@ -2,6 +2,6 @@ namespace Valnorio.Windows;
 
 public sealed partial class ConfigOptions
 {
-    public string? Text { get => name; set => name = value ?? string.Empty; }
-    public int Input { get => size; set => size = value; }
+    public string? Text { get => text; set => text = value ?? string.Empty; }
+    public int Size { get => size; set => size = value; }
 }

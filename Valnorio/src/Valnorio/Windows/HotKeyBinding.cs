@@ -16,7 +16,7 @@ namespace Valnorio.Windows;
 public sealed class HotKeyBinding
 {
     /// <summary>
-    /// Null until assigned; callers must check Action before invoking it.
+    /// Defaults to the first action until assigned.
     /// </summary>
     private ActionDelegate action;
 

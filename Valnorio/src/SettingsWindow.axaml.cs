@@ -3,9 +3,9 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 
 /// <summary>The settings dialog, bound to a RecordingSettingsViewModel.</summary>
-public sealed partial class EditorWindow2 : Window
+public sealed partial class SettingsWindow : Window
 {
-    public EditorWindow2()
+    public SettingsWindow()
     {
         InitializeComponent();
         DataContextChanged += (_, _) => (DataContext as RecordingSettingsViewModel)?.SetHotkeyCaptureCallback(OnHotkeyCaptureChanged);
