@@ -15,9 +15,8 @@ internal partial struct CompositeKey
 
  public override bool Equals(object obj)
     {
-     if (obj is CompositeKey)
+     if (obj is CompositeKey hotkey)
  {
-var hotkey = (CompositeKey)obj;
       return IdEquals(hotkey);
  }
         return false;
@@ -25,14 +24,12 @@ var hotkey = (CompositeKey)obj;
 
 public static bool operator ==(CompositeKey key1, CompositeKey key2)
 {
-   var hotKey2 = key2;
-        return key1.IdEquals(hotKey2);
+        return key1.IdEquals(key2);
 }
 
     public static bool operator !=(CompositeKey key1, CompositeKey key2)
     {
-var hotKey2 = key2;
-      return !(key1 == hotKey2);
+      return !(key1 == key2);
     }
 
 public override int GetHashCode()

@@ -8,10 +8,10 @@ internal sealed partial class EcbBlockCipher : SymmetricAlgorithm
     public EcbBlockCipher()
     {
         // Block size is 32 bits, matching the 4-byte blocks the transform processes.
-        LegalBlockSizesValue = [new KeySizes(32 << 0, 32 << 0, 0 << 0)];
+        LegalBlockSizesValue = [new KeySizes(32, 32, 0)];
         // Key size is fixed at 80 bits, a 10-byte key.
-        LegalKeySizesValue = [new KeySizes(10 << 3, 10 << 3, 0 << 0)];
-        BlockSizeValue = 32 << 0;
+        LegalKeySizesValue = [new KeySizes(10 << 3, 10 << 3, 0)];
+        BlockSizeValue = 32;
         KeySizeValue = 10 << 3;
         ModeValue = CipherMode.ECB;
         PaddingValue = PaddingMode.None;
@@ -22,14 +22,12 @@ internal sealed partial class EcbBlockCipher : SymmetricAlgorithm
     /// </summary>
     public override ICryptoTransform CreateDecryptor(byte[]? key, byte[]? iv)
     {
-        var x_key = key;
-        return new BlockTransform(x_key, false);
+        return new BlockTransform(key, false);
     }
 
     public override ICryptoTransform CreateEncryptor(byte[]? key, byte[]? iv)
     {
-        var x_key = key;
-        return new BlockTransform(x_key, true);
+        return new BlockTransform(key, true);
     }
 
     public override void GenerateIV()

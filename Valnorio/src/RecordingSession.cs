@@ -93,7 +93,7 @@ public sealed partial class RecordingSession : IDisposable
         // Cleared only on success; on the null returns above the path stays set.
         _currentRecordingPath = null;
 
-        var result = new TransferState
+        return new TransferState
         {
             FilePath = outputPath,
             Kind = OutputKind.Video,
@@ -103,7 +103,6 @@ public sealed partial class RecordingSession : IDisposable
             CreatedAt = _recordingStartTime,
             Duration = (float)(DateTime.Now - _recordingStartTime).TotalSeconds
         };
-        return result;
     }
 
     public void Dispose()
