@@ -3,7 +3,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Styling;
-using CompiledAvaloniaXaml;
 
 /// <summary>Logging and the dark or light colour set.</summary>
 public static class ThemeManager
